@@ -10,12 +10,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 
-internal struct CloudCoreIdentity
-{
-    internal string Machine;
-    internal string Grant;
-}
-
 internal static class CloudLogin
 {
     internal const string Product = "reader", App = "VALRAVIK-READER", Prefix = "XGRO1";

@@ -52,7 +52,7 @@ internal sealed class ReaderPortDrivers : IReaderPortDrivers, IReaderPortPresenc
         ownVerifier = verify == null;
         this.verify = verify ?? VerifyPackage;
         this.delay = delay;
-        this.trusted = trusted ?? DriverSignature.Trusted;
+        this.trusted = trusted ?? WelraLor.MicrosoftSignature.Trusted;
     }
 
     internal static bool Matches(string adapter, string cable)
