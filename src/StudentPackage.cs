@@ -118,7 +118,7 @@ internal sealed class CloudWorkflowApi {
                 // plain dictionaries that Obj and Text can read.
                 var snapshot = CloudWorkflowClient.Json().Deserialize<Dictionary<string, object>>(CloudWorkflowClient.Json().Serialize(active.Snapshot()));
                 object diagnostic; if (!snapshot.TryGetValue("diagnostic", out diagnostic)) return Error(404, "本次还没有诊断。");
-                var directory = CloudWorkflowClient.Text(CloudWorkflowClient.Obj(diagnostic), "directory");
+                var directory = CloudWorkflowClient.Text(CloudWorkflowClient.Obj(diagnostic), "folder");
                 // The separator is appended so a sibling folder whose name merely starts with the
                 // cache path does not pass. The cache root itself is also rejected; only folders
                 // inside it are opened.

@@ -11,6 +11,8 @@ using System.Windows.Forms;
 using WelraLor;
 using Xunit;
 
+// Windows Forms under Mono wants one window-making test at a time.
+[Collection("windows")]
 public class StartTests {
     internal static string TempFolder() {
         string folder = Path.Combine(Path.GetTempPath(), "reader-tests", Guid.NewGuid().ToString("N"));

@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
+[Collection("windows")]
 public class WindowTests {
     [Fact]
     public async Task PageRequestsAreAnsweredInProcess() {
