@@ -32,8 +32,9 @@ internal sealed class CloudServicesStub : HttpMessageHandler {
     }
 
     /// <param name="bridges">The SHA-256 of each bridge bitstream the service approves, by part.</param>
-    internal CloudServicesStub(Dictionary<string, string> bridges) { this.bridges = bridges; }
-    internal string PublicKey { get { return key.ToXmlString(false); } }
+    internal CloudServicesStub(Dictionary<string, string> bridges) { this.bridges = bridges; PublicKey = key.ToXmlString(false); }
+    // Read once here: the key pair is made on its first use, which must not race with signing.
+    internal readonly string PublicKey;
 
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token) {
         byte[] body = await request.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
