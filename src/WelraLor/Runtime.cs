@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -67,8 +66,8 @@ internal static class Program {
  static void Main(){
   Application.EnableVisualStyles();Application.SetCompatibleTextRenderingDefault(false);
   if(!Startup.Ensure(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"runtimes",Environment.Is64BitProcess?"win-x64":"win-x86","native")))return;
-  string machine;
-  using(var sha=SHA256.Create())machine=LicenseCore.Display(BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(Identity()))).Replace("-",""));
+  byte[] identity=Encoding.UTF8.GetBytes(Identity());
+  string machine=LicenseCore.Display(FirmwareImage.Hash(identity,identity.Length).ToUpperInvariant());
   string licence=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"ValraVik","Reader","license.dat");
   using(var activation=new ActivationForm(machine,PublicKey,licence))if(activation.ShowDialog()!=DialogResult.OK)return;
   Application.Run(new ReaderForm(machine,PublicKey,licence));
