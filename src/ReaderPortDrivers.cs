@@ -105,9 +105,9 @@ internal sealed class ReaderPortDrivers : IReaderPortDrivers, IReaderPortPresenc
                 packages = HoldPackage(prefix);
             }
             var executable = verify(d2xx ? "driver/rs232/ft232h-auto.exe" : "driver/ch347/CH341WDM.CAT");
-            // The signature check applies only to the CH347 catalog. The FT232H path relies on the
-            // manifest hash alone.
-            if (!d2xx && !trusted(executable))
+            // The manifest hash alone does not vouch for the files, so the FT232H executable and
+            // the CH347 catalog must both pass the signature check.
+            if (!trusted(executable))
                 throw new InvalidDataException("内置驱动安装组件签名校验未通过，未安装驱动。");
             // Automatic calls install at most once per attached device. A manual call skips this
             // limit.

@@ -46,6 +46,19 @@ public class DriverTests {
     }
 
     [Fact]
+    public async Task UnsignedFt232hInstallerIsNeverRunEvenWithAMatchingManifest() {
+        port.Key = "USB\\VID_0403&PID_6014\\FT1A2B3C"; port.Adapter = "FT232H";
+        Directory.CreateDirectory(Path.Combine(root, "driver", "rs232"));
+        byte[] bytes = System.Text.Encoding.ASCII.GetBytes("ft232h installer");
+        File.WriteAllBytes(Path.Combine(root, "driver", "rs232", "ft232h-auto.exe"), bytes);
+        File.WriteAllText(Path.Combine(root, "driver-manifest.json"), CloudWorkflowClient.Json().Serialize(
+            new Dictionary<string, string> { { "driver/rs232/ft232h-auto.exe", FirmwareImage.Hash(bytes, bytes.Length) } }));
+        var error = await Assert.ThrowsAsync<InvalidDataException>(() => drivers.Ensure("ft232", true));
+        Assert.Equal("内置驱动安装组件签名校验未通过，未安装驱动。", error.Message);
+        Assert.Empty(installs);
+    }
+
+    [Fact]
     public async Task AutomaticInstallIsTriedOncePerAttachedDevice() {
         exitCode = 1;
         await Assert.ThrowsAsync<IOException>(() => drivers.Ensure("auto", false));
