@@ -341,12 +341,16 @@ internal sealed class CloudFirmwareAnalyzer : ICloudFirmwareAnalyzer {
                         .ConfigureAwait(false);
                     var deserializer = new JavaScriptSerializer {
                         MaxJsonLength = 16384, RecursionLimit = 8 };
-                    Dictionary<string, object> result = deserializer.Deserialize
-                        <Dictionary<string, object>>(
-                        new UTF8Encoding(false, true).GetString(responseBytes));
+                    Dictionary<string, object> result = null;
+                    try {
+                        result = deserializer.Deserialize
+                            <Dictionary<string, object>>(
+                            new UTF8Encoding(false, true).GetString(responseBytes));
+                    } catch (Exception) when (!response.IsSuccessStatusCode) {}
                     if (!response.IsSuccessStatusCode) {
                         // A server error text is shown only if it is at most 300 characters with
-                        // no control characters. Otherwise a fixed message is used.
+                        // no control characters. Otherwise, and for an error body that is not
+                        // JSON, a fixed message is used.
                         object message = result != null && result.TryGetValue(
                             "error", out object value) ? value as string : null;
                         throw new IOException(

@@ -98,6 +98,20 @@ public class BackupTests {
     }
 
     [Fact]
+    public async Task AnalysisErrorPageThatIsNotJsonEndsWithTheFixedMessage() {
+        var tap = new Tap();
+        tap.After = (response, operation) => {
+            if (operation == "analyze") { response.StatusCode = System.Net.HttpStatusCode.BadGateway; response.Content = new StringContent("<html><body>502 Bad Gateway</body></html>", Encoding.UTF8, "text/html"); }
+            return Task.FromResult(0);
+        };
+        var bench = new Bench(tap);
+        bench.Board(Bench.Firmware(Bench.Xc7a35t));
+        var state = await bench.Run("backup");
+        Assert.Equal("云端校验暂不可用，原始读取文件仍保留。", state["error"]);
+        Assert.Equal("未完成，原始读取文件仍保留", state["stage"]);
+    }
+
+    [Fact]
     public async Task TwoReadsThatDifferFailAndKeepTheRawFile() {
         var tap = new Tap();
         var bench = new Bench(tap);
