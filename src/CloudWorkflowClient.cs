@@ -68,10 +68,13 @@ internal sealed class CloudWorkflowClient {
                     byte[] raw = await CloudNetwork.ReadResponse(response, 32768, linked.Token).ConfigureAwait(false);
                     if (response.StatusCode == HttpStatusCode.NotFound)
                         throw new IOException("云端读取接口不可用（HTTP 404），请检查服务是否已部署。");
-                    Dictionary<string, object> external = CloudWorkflowClient.Json().Deserialize<Dictionary<string, object>>(new UTF8Encoding(false, true).GetString(raw));
+                    Dictionary<string, object> external = null;
+                    try { external = CloudWorkflowClient.Json().Deserialize<Dictionary<string, object>>(new UTF8Encoding(false, true).GetString(raw)); }
+                    catch (Exception) when (!response.IsSuccessStatusCode) { }
                     if (!response.IsSuccessStatusCode) { string error = CloudWorkflowClient.Text(external, "error");
                         // A server error text is shown only if it is 1 to 300 characters long with
-                        // no control characters; otherwise a fixed message is used.
+                        // no control characters; otherwise, and for an error body that is not
+                        // JSON, a fixed message is used.
                         throw new IOException(error.Length > 0 && error.Length <= 300 && !Regex.IsMatch(error, "[\\x00-\\x1f]") ? error : "云端调度不可用，原始读取文件仍保留。"); }
                     string[] parts = CloudWorkflowClient.Text(external, "plan").Split('.');
                     // The plan has three dot-separated parts: the "XGRP2" tag, the payload and the
