@@ -1,18 +1,14 @@
-#pragma warning disable CS0618
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Drawing.Drawing2D;
 using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows.Forms;
 using System.Web.Script.Serialization;
 internal sealed class CloudWorkflowClient {
     internal const string Endpoint = "https://flashtool.example/reader/core/v2/workflow";

@@ -1,5 +1,3 @@
-using System.IO.Ports;
-
 /// <summary>
 /// Plain data holder; fields stay null or false until assigned.
 /// </summary>
