@@ -40,9 +40,8 @@ internal sealed class CloudWorkflowClient {
         }
     }
     private async Task<Dictionary<string, object>> RequestOnce(Dictionary<string, object> body, CancellationToken token) {
-        CloudCoreIdentity resolved = await ResolveIdentity(token).ConfigureAwait(false);
-        CloudCoreIdentity id = resolved;
-        string nonce = CloudWorkflowClient.Nonce();
+        CloudCoreIdentity id = await ResolveIdentity(token).ConfigureAwait(false);
+        string nonce = Nonce();
         Stopwatch timer = Stopwatch.StartNew();
         ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
         // With no handler the shared client is used and must not be disposed; a client built on a
@@ -56,7 +55,7 @@ internal sealed class CloudWorkflowClient {
                 request.Headers.Add("X-XGR-Machine", id.Machine);
                 request.Headers.Add("X-XGR-Grant", id.Grant);
                 request.Headers.Add("X-XGR-Nonce", nonce);
-                request.Content = new StringContent(CloudWorkflowClient.Json().Serialize(body), Encoding.UTF8, "application/json");
+                request.Content = new StringContent(Json().Serialize(body), Encoding.UTF8, "application/json");
                 using (HttpResponseMessage response = await client.SendAsync(
                     request, HttpCompletionOption.ResponseHeadersRead, linked.Token).ConfigureAwait(false)) {
                     // The body is read, with a 32768-byte cap, before the status is checked, so
@@ -65,14 +64,14 @@ internal sealed class CloudWorkflowClient {
                     if (response.StatusCode == HttpStatusCode.NotFound)
                         throw new IOException("云端读取接口不可用（HTTP 404），请检查服务是否已部署。");
                     Dictionary<string, object> external = null;
-                    try { external = CloudWorkflowClient.Json().Deserialize<Dictionary<string, object>>(new UTF8Encoding(false, true).GetString(raw)); }
+                    try { external = Json().Deserialize<Dictionary<string, object>>(new UTF8Encoding(false, true).GetString(raw)); }
                     catch (Exception) when (!response.IsSuccessStatusCode) { }
-                    if (!response.IsSuccessStatusCode) { string error = CloudWorkflowClient.Text(external, "error");
+                    if (!response.IsSuccessStatusCode) { string error = Text(external, "error");
                         // A server error text is shown only if it is 1 to 300 characters long with
                         // no control characters; otherwise, and for an error body that is not
                         // JSON, a fixed message is used.
                         throw new IOException(error.Length > 0 && error.Length <= 300 && !Regex.IsMatch(error, "[\\x00-\\x1f]") ? error : "云端调度不可用，原始读取文件仍保留。"); }
-                    string[] parts = CloudWorkflowClient.Text(external, "plan").Split('.');
+                    string[] parts = Text(external, "plan").Split('.');
                     // The plan has three dot-separated parts: the "XGRP2" tag, the payload and the
                     // signature over that payload.
                     if (parts.Length != 3 || parts[0] != "XGRP2") throw new IOException("调度回执格式无效。");
@@ -82,7 +81,7 @@ internal sealed class CloudWorkflowClient {
                         // A valid signature is not enough: keys under 3072 bits are refused as
                         // well.
                         if (rsa.KeySize < 3072 || !rsa.VerifyData(payload, CryptoConfig.MapNameToOID("SHA256"), signature)) throw new IOException("调度回执签名未通过。"); }
-                    Dictionary<string, object> receipt = CloudWorkflowClient.Json().Deserialize<Dictionary<string, object>>(new UTF8Encoding(false, true).GetString(payload));
+                    Dictionary<string, object> receipt = Json().Deserialize<Dictionary<string, object>>(new UTF8Encoding(false, true).GetString(payload));
                     // Each required field is checked for presence and, where it matters, type
                     // before any value is read, so later Convert calls and comparisons cannot fail
                     // on a missing key.
@@ -96,12 +95,12 @@ internal sealed class CloudWorkflowClient {
                     // sent, so a signed reply replayed from another request or another grant is
                     // rejected; one arriving more than 30 seconds after the attempt began is
                     // rejected too.
-                    if (timer.ElapsedMilliseconds > 30000 || CloudWorkflowClient.Text(receipt, "protocol") != "2" || CloudWorkflowClient.Text(receipt, "nonce") != nonce ||
-                        CloudWorkflowClient.Text(receipt, "grantSha256") != grant) throw new IOException("调度回执与本次授权请求不匹配。");
-                    string operation = CloudWorkflowClient.Text(body, "operation");
+                    if (timer.ElapsedMilliseconds > 30000 || Text(receipt, "protocol") != "2" || Text(receipt, "nonce") != nonce ||
+                        Text(receipt, "grantSha256") != grant) throw new IOException("调度回执与本次授权请求不匹配。");
+                    string operation = Text(body, "operation");
                     // A start must return a new session id of exactly 64 lowercase hex characters.
-                    if (operation == "start" && !Regex.IsMatch(CloudWorkflowClient.Text(receipt, "workflow"), "\\A[0-9a-f]{64}\\z")) throw new IOException("读取会话无效。");
-                    if (body.ContainsKey("workflow") && CloudWorkflowClient.Text(receipt, "workflow") != CloudWorkflowClient.Text(body, "workflow")) throw new IOException("读取会话发生变化。");
+                    if (operation == "start" && !Regex.IsMatch(Text(receipt, "workflow"), "\\A[0-9a-f]{64}\\z")) throw new IOException("读取会话无效。");
+                    if (body.ContainsKey("workflow") && Text(receipt, "workflow") != Text(body, "workflow")) throw new IOException("读取会话发生变化。");
                     // A "next" step must come back one sequence higher than the request; any other
                     // operation that carries a sequence must get the same number back, e.g. next
                     // with 4 expects 5 and any other with 4 expects 4.
@@ -127,7 +126,7 @@ internal sealed class CloudWorkflowClient {
             },
             async token => {
                 Dictionary<string, object> receipt = await Request(new Dictionary<string, object> { { "operation", "analysis-result" }, { "workflow", workflow } }, token).ConfigureAwait(false);
-                return new CloudAnalysisRecovery { Receipt = CloudWorkflowClient.Text(receipt, "analysisReceipt"), Nonce = CloudWorkflowClient.Text(receipt, "analysisNonce"), Pending = receipt.ContainsKey("analysisPending") && Equals(receipt["analysisPending"], true) };
+                return new CloudAnalysisRecovery { Receipt = Text(receipt, "analysisReceipt"), Nonce = Text(receipt, "analysisNonce"), Pending = receipt.ContainsKey("analysisPending") && Equals(receipt["analysisPending"], true) };
             });
     }
 }
