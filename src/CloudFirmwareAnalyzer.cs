@@ -89,7 +89,7 @@ internal sealed class CloudFirmwareAnalyzer : ICloudFirmwareAnalyzer {
                 throw new InvalidDataException("云端回执签名未通过。");
             }
         } finally {
-            ((IDisposable)rsa).Dispose();
+            rsa.Dispose();
         }
         // The signed payload is decoded only after the signature passes. The strict UTF-8 decoder
         // throws on invalid bytes instead of substituting characters.
@@ -240,11 +240,10 @@ internal sealed class CloudFirmwareAnalyzer : ICloudFirmwareAnalyzer {
                         if (recover != null) {
                             CloudAnalysisRecovery held = null;
                             for (int interval = 0; interval < 6; ++interval) {
-                                CloudAnalysisRecovery current = await recover(cancelRequest.Token)
+                                held = await recover(cancelRequest.Token)
                                     .ConfigureAwait(false);
-                                held = current;
-                                if (!string.IsNullOrEmpty(current.Receipt)) break;
-                                if (!current.Pending) break;
+                                if (!string.IsNullOrEmpty(held.Receipt)) break;
+                                if (!held.Pending) break;
                                 if (interval < 5) {
                                     await Task.Delay(
                                         Math.Min(4000, 500 * (1 << interval)),
@@ -254,18 +253,18 @@ internal sealed class CloudFirmwareAnalyzer : ICloudFirmwareAnalyzer {
                             // A recovered receipt is checked against the nonce stored with it, not
                             // against a nonce made by this call.
                             if (held != null && !string.IsNullOrEmpty(held.Receipt)) {
-                                FirmwareImage held_result = Verify(
+                                FirmwareImage recovered = Verify(
                                     held.Receipt, held.Nonce, who.Grant, expectedHash,
                                     rawBytes, expectedId, publicKey, who.Workflow);
-                                held_result.RawBytes = rawBytes;
-                                held_result.CompressedBytes = compressedBytes;
-                                held_result.UploadRequests = attempt + 1;
-                                held_result.CompressionMilliseconds =
+                                recovered.RawBytes = rawBytes;
+                                recovered.CompressedBytes = compressedBytes;
+                                recovered.UploadRequests = attempt + 1;
+                                recovered.CompressionMilliseconds =
                                     compression.Elapsed.TotalMilliseconds;
-                                held_result.NetworkMilliseconds =
+                                recovered.NetworkMilliseconds =
                                     network.Elapsed.TotalMilliseconds;
-                                held_result.ReusedCloudReceipt = true;
-                                return held_result;
+                                recovered.ReusedCloudReceipt = true;
+                                return recovered;
                             }
                             // Stops without another upload while the service still reports this
                             // readout as pending.
@@ -292,13 +291,6 @@ internal sealed class CloudFirmwareAnalyzer : ICloudFirmwareAnalyzer {
             }
         }
     }
-    private static string CloudWorkflowClientNonce() {
-        using (var random = RandomNumberGenerator.Create()) {
-            var bytes = new byte[32];
-            random.GetBytes(bytes);
-            return FirmwareImage.Hex(bytes);
-        }
-    }
     private async Task<FirmwareImage> SendPacked(string packed,
                                                  CloudCoreIdentity who,
                                                  uint expectedId,
@@ -306,7 +298,7 @@ internal sealed class CloudFirmwareAnalyzer : ICloudFirmwareAnalyzer {
                                                  long length,
                                                  CancellationToken token) {
         // A fresh nonce per request binds the returned receipt to this exact upload.
-        string nonce = CloudWorkflowClientNonce();
+        string nonce = CloudWorkflowClient.Nonce();
         var client = testHandler == null ? SharedClient : new HttpClient(testHandler, false) {
             Timeout = Timeout.InfiniteTimeSpan
         };
