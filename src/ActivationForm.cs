@@ -27,7 +27,6 @@ internal class ActivationForm : Form {
     ForeColor = Color.FromArgb(28, 28, 28);
     ClientSize = new Size(420, 330);
     Text = "香菇头 · 读取器";
-    var titleText = "香菇头读取器";
     try {
       Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
     } catch {}
@@ -40,7 +39,7 @@ internal class ActivationForm : Form {
       Controls.Add(logo);
     } catch {}
     Controls.Add(new Label {
-      Text = titleText,
+      Text = "香菇头读取器",
       Font = new Font(Font.FontFamily, 18, FontStyle.Bold),
       AutoSize = true,
       Location = new Point(82, 28),
@@ -298,11 +297,11 @@ internal class ActivationForm : Form {
       }
       // The runner's hit span is x 52 to 80 and an obstacle is 15 wide. So a hit is possible while
       // obstacleX is between 38 and 80.
-      bool expired = obstacleX < 80 && obstacleX + 15 > 52;
+      bool overlapping = obstacleX < 80 && obstacleX + 15 > 52;
       // Kind 3 draws a second cactus 70 px to the right, so that copy is also tested, using the
       // same 15 px width.
-      if (obstacleKind == 3) expired = expired || (obstacleX + 70 < 80 && obstacleX + 85 > 52);
-      if (playing && !gameOver && expired) {
+      if (obstacleKind == 3) overlapping = overlapping || (obstacleX + 70 < 80 && obstacleX + 85 > 52);
+      if (playing && !gameOver && overlapping) {
         double normalized = jumpTime < 0 ? 0 : jumpTime / jumpLength;
         // The jump is a parabola that peaks at jumpHeight halfway through. With height 54, a point
         // 25% into the jump gives 4·54·0.25·0.75 ≈ 40.5.
@@ -321,7 +320,6 @@ internal class ActivationForm : Form {
       Graphics g = e.Graphics;
       g.SmoothingMode = SmoothingMode.None;
       int ground = Height - 14;
-      int cx = (int)obstacleX;
       using (Pen pen = new Pen(Color.FromArgb(28, 28, 28), 2)) {
         g.DrawLine(pen, 0, ground, Width, ground);
         foreach (Point fleck in flecks) {
@@ -330,7 +328,7 @@ internal class ActivationForm : Form {
           int x = (int)((fleck.X - offset * .72) % Width); if (x < 0) x += Width;
           g.FillRectangle(Brushes.Black, x, ground + fleck.Y, 2 + fleck.X % 6, 1);
         }
-        DrawObstacle(g, pen, cx, ground, obstacleHeight, obstacleKind);
+        DrawObstacle(g, pen, (int)obstacleX, ground, obstacleHeight, obstacleKind);
         DrawObstacle(g, pen, (int)nextObstacleX, ground, nextObstacleHeight, nextObstacleKind);
 
         // Original, non-branded runner: a solid body and a one-pixel eye blink.
@@ -365,16 +363,13 @@ internal class ActivationForm : Form {
         }
       }
 
-      {
-        Font bold = captionFont;
-        TextRenderer.DrawText(g, playing ? "地狱 · 本次 " + (int)runDistance + " m" : "地狱 · 点击 / 空格开始", bold, new Point(0, 2), Color.FromArgb(100, 100, 100), Color.White);
-        TextRenderer.DrawText(g, "最远 " + Math.Max(bestDistance, (int)runDistance) + " m", bold,
-          new Rectangle(Width - 115, 1, 115, 18), Color.FromArgb(100, 100, 100), TextFormatFlags.Right);
-        if (gameOver) TextRenderer.DrawText(g, "点击/空格重开 · " +
-          Math.Max(0, (int)Math.Ceiling(3 - (clock.Elapsed.TotalSeconds - failedAt))) + " 秒后演示", bold,
-          new Rectangle(118, 40, Width - 120, 24), Color.Black, Color.White,
-          TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
-      }
+      TextRenderer.DrawText(g, playing ? "地狱 · 本次 " + (int)runDistance + " m" : "地狱 · 点击 / 空格开始", captionFont, new Point(0, 2), Color.FromArgb(100, 100, 100), Color.White);
+      TextRenderer.DrawText(g, "最远 " + Math.Max(bestDistance, (int)runDistance) + " m", captionFont,
+        new Rectangle(Width - 115, 1, 115, 18), Color.FromArgb(100, 100, 100), TextFormatFlags.Right);
+      if (gameOver) TextRenderer.DrawText(g, "点击/空格重开 · " +
+        Math.Max(0, (int)Math.Ceiling(3 - (clock.Elapsed.TotalSeconds - failedAt))) + " 秒后演示", captionFont,
+        new Rectangle(118, 40, Width - 120, 24), Color.Black, Color.White,
+        TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
     }
     private static void DrawObstacle(Graphics g, Pen pen, int x, int ground, int height, int kind) {
       if (kind == 3) { // paired short cacti, still within jump range
