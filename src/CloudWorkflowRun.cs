@@ -153,10 +153,10 @@ sealed class CloudWorkflowRun {
         if(bridges!=null)result["bridges"]=bridges;
         if(kind=="dump"&&success){
             int pass=Convert.ToInt32(command["passNumber"]);string partial=Path.Combine(cache,"pass"+pass+".partial.bin");
-            FileInfo function=new FileInfo(partial);if(!function.Exists||function.Length>64*1024*1024)throw new IOException("读取输出文件缺失或超出限制。");
+            FileInfo file=new FileInfo(partial);if(!file.Exists||file.Length>64*1024*1024)throw new IOException("读取输出文件缺失或超出限制。");
             // 100% is reported only when the file has exactly the requested length. A short file
             // keeps its last parsed percentage.
-            if(function.Length==Convert.ToInt32(command["bytes"]))ReadProgress(pass,100,false);
+            if(file.Length==Convert.ToInt32(command["bytes"]))ReadProgress(pass,100,false);
             // "uniform" flags an image whose bytes are all identical, such as a blank or
             // unconnected flash. An empty file also counts as uniform.
             byte[] bytes=File.ReadAllBytes(partial);bool uniform=bytes.Length==0||bytes.All(v=>v==bytes[0]);

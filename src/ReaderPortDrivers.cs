@@ -127,7 +127,7 @@ internal sealed class ReaderPortDrivers : IReaderPortDrivers, IReaderPortPresenc
             if (targetAfter[0].Ready) return new List<string> { "烧录口驱动已就绪。" };
             // For FT232H the verified bundled executable runs directly. For CH347 the system
             // pnputil adds and installs the verified INF.
-            var executableArgs = d2xx ? inf : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "pnputil.exe");
+            var program = d2xx ? inf : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "pnputil.exe");
             var args = "/add-driver \"" + inf + "\" /install";
             if (d2xx)
             {
@@ -146,7 +146,7 @@ internal sealed class ReaderPortDrivers : IReaderPortDrivers, IReaderPortPresenc
             }
             try
             {
-                var exit = await elevate(executableArgs, args, false);
+                var exit = await elevate(program, args, false);
                 // 3010 is the Windows "success, reboot required" code; the port will not become
                 // ready until a restart.
                 if (exit == 3010) throw new IOException("驱动已安装，需要重启电脑后重新打开读取器。");
@@ -232,19 +232,19 @@ internal sealed class ReaderPortDrivers : IReaderPortDrivers, IReaderPortPresenc
                     key = instance.ToString().ToUpperInvariant();
                 }
                 var bytes = new byte[2048];
-                var hardware = "";
+                var service = "";
                 uint type;
                 // Property 0x4 is the device's service name. It is read as UTF-16 and trailing
                 // NULs are trimmed. An empty string means no driver service is bound.
                 if (SetupDiGetDeviceRegistryProperty(set, ref info, 0x4, out type, bytes, (uint)bytes.Length, out need))
-                    hardware = Encoding.Unicode.GetString(bytes, 0, (int)Math.Min(need, bytes.Length)).TrimEnd('\0');
+                    service = Encoding.Unicode.GetString(bytes, 0, (int)Math.Min(need, bytes.Length)).TrimEnd('\0');
                 uint status, problem;
                 // Status bit 0x8 is DN_STARTED. A device counts as started only if the query
                 // succeeds, no problem code is set and that bit is on.
                 var started = CM_Get_DevNode_Status(out status, out problem, info.DevInst, 0) == 0 && problem == 0 && (status & 0x8) != 0;
                 var installed = adapter == "CH347"
-                    ? hardware.IndexOf("CH341", StringComparison.OrdinalIgnoreCase) >= 0 || hardware.IndexOf("CH347", StringComparison.OrdinalIgnoreCase) >= 0
-                    : hardware.Equals("WinUSB", StringComparison.OrdinalIgnoreCase);
+                    ? service.IndexOf("CH341", StringComparison.OrdinalIgnoreCase) >= 0 || service.IndexOf("CH347", StringComparison.OrdinalIgnoreCase) >= 0
+                    : service.Equals("WinUSB", StringComparison.OrdinalIgnoreCase);
                 // On a composite device, readiness comes only from the interface the programmer
                 // uses: MI_02 for CH347 and MI_00 for FT232H. Other interfaces being started does
                 // not count.

@@ -92,9 +92,9 @@ internal sealed class CloudWorkflowApi {
                 if (lastPorts != null) state["portStatus"] = lastPorts.PublicStatus();
                 var lines = new List<string>(diagnostics);
                 object rawLines;
-                    if (state.TryGetValue("lines", out rawLines) && rawLines is System.Collections.IEnumerable) {
-                        foreach (var item in (System.Collections.IEnumerable)rawLines) lines.Add(Convert.ToString(item));
-                    }
+                if (state.TryGetValue("lines", out rawLines) && rawLines is System.Collections.IEnumerable runLines) {
+                    foreach (var item in runLines) lines.Add(Convert.ToString(item));
+                }
                 // Driver diagnostics come first, followed by the run's own lines.
                 state["lines"] = lines; state["readerVersion"] = "0.4.29"; return Reply(state);
             }
@@ -103,7 +103,7 @@ internal sealed class CloudWorkflowApi {
             if (path == "/api/cancel" || path == "/api/shutdown") { Cancel(); return Reply(new { ok = true }); }
             if (stopping) return Error(409, "读取器正在关闭，不再接受新操作。");
             if (path == "/api/open-output") {
-                var body2 = Body(body); var requested = CloudWorkflowClient.Text(body2, "outputDir");
+                var parsed = Body(body); var requested = CloudWorkflowClient.Text(parsed, "outputDir");
                 if (string.IsNullOrWhiteSpace(requested)) requested = output;
                 // The folder is created before opening so the launcher has a folder to open. It
                 // then becomes the default output.
